@@ -1,0 +1,16 @@
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Markup;
+
+namespace StreamBoost {
+    // ====================================================================
+    // UserGuideWindow - behind-code.
+    // ====================================================================
+    public partial class UserGuideWindow : Window {
+        
+        public UserGuideWindow() {
+            // The guide text lives entirely in the window's markup; this class only loads it.
+            this.InitializeComponent();
+        }
+    }
+}
