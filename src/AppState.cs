@@ -73,7 +73,11 @@ public enum OptimizationAction
     RestartAudio,
     RestartNetwork,
     RestartGpuDriver,
-    RestartUsbController
+    RestartUsbController,
+    DeferredMemoryTrim,
+    DeferredStandbyMemoryFlush,
+    LowerIoPriority,
+    LowerThreadPriority
 }
 
 /// <summary>

@@ -22,7 +22,7 @@ public sealed class SafetyManager
             return false;
 
         // Protected processes may only have their broadcast priority raised.
-        if (level is ProtectionLevel.Backup or ProtectionLevel.System or ProtectionLevel.Vital or ProtectionLevel.Sleeping)
+        if (level is ProtectionLevel.SystemCritical or ProtectionLevel.BroadcastCritical or ProtectionLevel.GameProtected or ProtectionLevel.UserProtected)
             return action == OptimizationAction.RaiseBroadcastPriority;
 
         return knownSafe;

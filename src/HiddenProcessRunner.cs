@@ -24,7 +24,7 @@ public static class HiddenProcessRunner
         string arguments,
         TimeSpan timeout,
         CancellationToken token = default,
-        bool mayTerminateChildOnCancel = true)
+        bool allowDuringLive = true)
     {
         var p = new ProcessStartInfo
         {
@@ -106,7 +106,7 @@ public static class HiddenProcessRunner
 
             if (completed == cancelTask)
             {
-                if (mayTerminateChildOnCancel)
+                if (allowDuringLive)
                 {
                     TryTerminate(process);
                     // Termination is best effort: waiting for the exit is capped at five seconds,
@@ -129,7 +129,7 @@ public static class HiddenProcessRunner
             }
 
             // Reached only when the timeout task won the race.
-            if (mayTerminateChildOnCancel)
+            if (allowDuringLive)
             {
                 TryTerminate(process);
                 // The wait is capped at five seconds here too; the partial output is whatever

@@ -915,9 +915,9 @@ namespace StreamBoost
                 ProgressPercent = 37;
                 StartStep(3, "인터넷 상태를 확인하고 있어요.");
                 network = await _network.QuickOptimizeAsync(
-                    streamingActive: _obsStatus.Streaming,
+                    live: _obsStatus.Streaming,
                     progress: new Progress<string>(x => StatusMessage = x),
-                    cancellationToken: token);
+                    token: token);
                 var memoryResult = await _memoryOptimization.OptimizeAsync(
                     _snapshot,
                     new Progress<string>(x => StatusMessage = x),
@@ -930,7 +930,7 @@ namespace StreamBoost
                 CompleteStep(3);
                 ProgressPercent = 50;
                 StartStep(4, "Windows에 방송을 방해할 문제가 없는지 빠르게 확인하고 있어요.");
-                health = await _health.QuickScanAsync(streamingActive: _obsStatus.Streaming, cancellationToken: token);
+                health = await _health.QuickScanAsync(_obsStatus.Streaming, token);
                 _windowsIssues = health.Issues.Count;
                 OnPropertyChanged(nameof(WindowsStatusText));
                 UpdateHealthTheme(true);
@@ -1730,7 +1730,7 @@ namespace StreamBoost
                 ReplaceProtected(protectedAfterCleanup);
                 // The health scan here always passes streamingActive false, because this path
                 // already returned early when streaming.
-                var health = await _health.QuickScanAsync(streamingActive: false, cancellationToken: token);
+                var health = await _health.QuickScanAsync(false, token);
                 _windowsIssues = health.Issues.Count;
                 OnPropertyChanged(nameof(WindowsStatusText));
                 UpdateHealthTheme(true);
@@ -2334,7 +2334,7 @@ namespace StreamBoost
         private void ReplaceProtected(IReadOnlyList<ProtectedProcessInfo> items)
         {
             ProtectedProcesses.Clear();
-            foreach (var item in items.Where(x => x.Level != ProtectionLevel.Others).Take(40)) ProtectedProcesses.Add(item);
+            foreach (var item in items.Where(x => x.Level != ProtectionLevel.Optimizable).Take(40)) ProtectedProcesses.Add(item);
             OnPropertyChanged(nameof(ProtectedCountText));
             OnPropertyChanged(nameof(UserProtectedCountText));
         }

@@ -225,7 +225,7 @@ public sealed class ProgramWatchdogService : IDisposable
         // then disappeared" summary.
         StartupIncidentKind kind = crashed || froze
             ? StartupIncidentKind.ProgramCrash
-            : StartupIncidentKind.BroadcastInterrupted;
+            : StartupIncidentKind.ProgramClosedDuringBroadcast;
 
         string headline = kind == StartupIncidentKind.ProgramCrash
             ? $"{watched.DisplayName}이(가) 갑자기 종료됐어요"
