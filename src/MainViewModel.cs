@@ -143,6 +143,7 @@ namespace StreamBoost
             // of in field initializers.
             _protection = new ProcessProtectionService(_catalog, _settingsService);
             _optimizer = new OptimizationService(_catalog, _settingsService);
+            _theme.FixedPalette = _settings.ThemePalette;
             _theme.Apply(HealthGrade.Good);
             // The primary command has no CanExecute check. It must stay usable in every state,
             // because it also acts as the cancel button.
@@ -506,6 +507,25 @@ namespace StreamBoost
                 _settingsService.Save(_settings);
                 OnPropertyChanged(nameof(SelectedModeLabel));
                 OnPropertyChanged(nameof(ModeText));
+            }
+        }
+        /// <summary>
+        /// "자동" lets the palette follow the health grade; the others fix one of ThemeService's
+        /// palettes. The choice is saved and applied at once.
+        /// </summary>
+        public IReadOnlyList<string> ThemeOptions { get; } = new[] { "자동", "파랑", "회색", "빨강" };
+        public string SelectedTheme
+        {
+            get => _settings.ThemePalette switch { HealthGrade.Good => "파랑", HealthGrade.Fair => "회색", HealthGrade.Bad => "빨강", _ => "자동" };
+            set
+            {
+                HealthGrade? palette = value switch { "파랑" => HealthGrade.Good, "회색" => HealthGrade.Fair, "빨강" => HealthGrade.Bad, _ => null };
+                if (_settings.ThemePalette == palette) return;
+                _settings.ThemePalette = palette;
+                _settingsService.Save(_settings);
+                _theme.FixedPalette = palette;
+                _theme.Apply(_healthGrade);
+                OnPropertyChanged(nameof(SelectedTheme));
             }
         }
         public string PreparationOutcomeTitle => _preparationAssessment.Title;

@@ -28,4 +28,9 @@ public sealed class StreamBoostSettings
     /// </summary>
     public string LiveWidgetHotkeyModifiers { get; set; } = "Ctrl+Shift";
     public string LiveWidgetHotkeyKey { get; set; } = "L";
+    /// <summary>
+    /// The colour palette the user fixed, named by the grade ThemeService shows it for; null lets
+    /// the palette follow the health grade.
+    /// </summary>
+    public HealthGrade? ThemePalette { get; set; }
 }

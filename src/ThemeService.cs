@@ -8,8 +8,14 @@ using System.Windows.Media;
 /// </summary>
 public sealed class ThemeService
 {
+    /// <summary>
+    /// The palette the user chose; when set, Apply shows it whatever grade it is given.
+    /// </summary>
+    public HealthGrade? FixedPalette { get; set; }
+
     public void Apply(HealthGrade grade)
     {
+        grade = FixedPalette ?? grade;
         var application = Application.Current;
         if (application == null) return;
         // Invoke keeps resource writes on the UI thread, since Apply can be called from background
