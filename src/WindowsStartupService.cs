@@ -43,7 +43,7 @@ public sealed class WindowsStartupService
         // program re-enabled outside this tool is not shown twice.
         var activeIds = new HashSet<string>(programs.Select(x => x.Id), StringComparer.OrdinalIgnoreCase);
         foreach (var entry in disabledEntries.Where(x => !string.IsNullOrWhiteSpace(x.Id))
-                                             .Where(x => IsApplicationExecutableCommand(x.Command))
+                                             .Where(x => IsApplicationExecutableCommand(x.Command) || IsDisabledFolderFile(x.Registration))
                                              .Where(x => !activeIds.Contains(x.Id)))
         {
             programs.Add(new StartupProgramInfo(
@@ -58,7 +58,7 @@ public sealed class WindowsStartupService
 
         return programs
             .Where(x => !string.IsNullOrWhiteSpace(x.Name))
-            .Where(x => IsApplicationExecutableCommand(x.Command))
+            .Where(x => IsApplicationExecutableCommand(x.Command) || IsDisabledFolderFile(x.Registration))
             .DistinctBy(x => x.Id, StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(x => x.IsEnabled)
             .ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -117,8 +117,8 @@ public sealed class WindowsStartupService
                 }
 
                 // Disabling a folder entry renames it with the disabled suffix; the new name no
-                // longer ends in .exe, so the next listing skips it and it shows up only through
-                // the remembered entry.
+                // longer ends in .exe, so the folder scan skips it and it shows up only through
+                // the remembered entry, kept while its disabled file exists.
                 File.Move(source, target);
                 return true;
             }
@@ -291,6 +291,9 @@ public sealed class WindowsStartupService
         // entry.
         return RegistryKey.OpenBaseKey(hive, (RegistryView)registration.RegistryView);
     }
+
+    private static bool IsDisabledFolderFile(StartupProgramRegistration registration)
+        => registration.Kind == "StartupFolder" && File.Exists(registration.DisabledFilePath);
 
     private static string RegistryId(RegistryHive hive, RegistryView view, string keyPath, string valueName)
         => $"Registry|{hive}|{view}|{keyPath}|{valueName}";
