@@ -1748,7 +1748,7 @@ namespace StreamBoost
                 NotifyObs();
                 var protectedAfterCleanup = _protection.Snapshot();
                 ReplaceProtected(protectedAfterCleanup);
-                // The health scan here always passes streamingActive false, because this path
+                // The health scan here always passes live false, because this path
                 // already returned early when streaming.
                 var health = await _health.QuickScanAsync(false, token);
                 _windowsIssues = health.Issues.Count;

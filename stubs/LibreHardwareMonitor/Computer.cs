@@ -9,7 +9,6 @@ namespace LibreHardwareMonitor.Hardware;
 public class Computer : IComputer
 {
     private readonly List<IHardware> _hardware = new();
-    private bool _open;
 
     public bool IsCpuEnabled { get; set; }
     public bool IsGpuEnabled { get; set; }
@@ -20,20 +19,15 @@ public class Computer : IComputer
     /// <summary>Starts reading the enabled hardware groups; no device is found here.</summary>
     public void Open()
     {
-        _open = true;
     }
 
-    /// <summary>Releases the hardware found by Open.</summary>
+    /// <summary>Releases the hardware found by Open; there is none to release here.</summary>
     public void Close()
     {
-        if (!_open) return;
-        _open = false;
-        _hardware.Clear();
     }
 
     public void Accept(IVisitor visitor)
     {
-        ArgumentNullException.ThrowIfNull(visitor);
         visitor.VisitComputer(this);
     }
 

@@ -14,7 +14,6 @@ public interface IComputer
 public interface IHardware
 {
     HardwareType HardwareType { get; }
-    string Name { get; }
     ISensor[] Sensors { get; }
     IHardware[] SubHardware { get; }
     /// <summary>Reads the device again, so its sensor values change.</summary>

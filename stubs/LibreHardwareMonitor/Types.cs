@@ -5,7 +5,6 @@ namespace LibreHardwareMonitor.Hardware;
 /// <summary>The kind of a device in the sensor tree.</summary>
 public enum HardwareType
 {
-    Motherboard,
     Cpu,
     GpuNvidia,
     GpuAmd,

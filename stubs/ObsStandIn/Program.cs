@@ -59,15 +59,9 @@ internal static class Program
                 Console.WriteLine("streaming stopped");
             }
             else if (command == "record start" && state.SetActive(stream: false, active: true))
-            {
-                log.Write("==== Recording Start ===============================================");
                 Console.WriteLine("recording started");
-            }
             else if (command == "record stop" && state.SetActive(stream: false, active: false))
-            {
-                log.Write("==== Recording Stop ================================================");
                 Console.WriteLine("recording stopped");
-            }
             else if (words.Length == 2 && words[0] == "drop" && double.TryParse(words[1].TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out var percent) && percent is >= 0 and <= 100)
             {
                 state.SetDropShare(percent / 100);
@@ -186,10 +180,6 @@ internal sealed class OutputState(double bitrateKbps, double fps)
                 {
                     ["obsVersion"] = typeof(OutputState).Assembly.GetName().Version!.ToString(3) + "-standin",
                     ["obsWebSocketVersion"] = "5.0.0",
-                    ["rpcVersion"] = 1,
-                    ["availableRequests"] = new JsonArray("GetStats", "GetStreamStatus", "GetRecordStatus", "GetVersion"),
-                    ["platform"] = Environment.OSVersion.Platform.ToString(),
-                    ["platformDescription"] = Environment.OSVersion.VersionString,
                 },
                 _ => null,
             };
@@ -256,10 +246,6 @@ internal sealed class OutputState(double bitrateKbps, double fps)
             status["outputCongestion"] = output.Active ? _dropShare : 0d;
             status["outputSkippedFrames"] = output.Active ? (long)output.Skipped : 0L;
             status["outputTotalFrames"] = output.Active ? (long)output.Frames : 0L;
-        }
-        else
-        {
-            status["outputPaused"] = false;
         }
         return status;
     }

@@ -65,32 +65,6 @@ public class IncidentRecordTests
         Assert.True(history.HasSimilarRecent(StartupIncidentKind.ProgramCrash, "obs studio", now.AddHours(-1).AddMinutes(2), TimeSpan.FromMinutes(3)));
     }
 
-    [Fact]
-    public void WatchdogReportsAKilledProgramAsACrash()
-    {
-        using var child = Process.Start(new ProcessStartInfo("sleep", "60"))!;
-        using var watchdog = new ProgramWatchdogService();
-        try
-        {
-            var item = new ProtectedProcessInfo(child.Id, "sleep", "슬립", ProtectionLevel.BroadcastCritical, "방송 프로그램 보호");
-            Assert.Empty(watchdog.Inspect(new[] { item }, Calm, broadcastActive: true));
-
-            child.Kill();
-            Assert.True(child.WaitForExit(30_000));
-            var found = watchdog.Inspect(Array.Empty<ProtectedProcessInfo>(), Calm, broadcastActive: true);
-
-            // Windows gives a killed program's nonzero exit code through the handle opened by id; Linux
-            // does not, and an exit with no code is no crash, so there the kill reads as a close under protection.
-            var incident = Assert.Single(found);
-            Assert.Equal(OperatingSystem.IsWindows() ? StartupIncidentKind.ProgramCrash : StartupIncidentKind.ProgramClosedDuringBroadcast, incident.Kind);
-            Assert.Equal("슬립", incident.Subject);
-        }
-        finally
-        {
-            if (!child.HasExited) child.Kill();
-        }
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using StreamBoost;
 using Xunit;
@@ -81,10 +79,7 @@ public sealed class ObsClientTests : IDisposable
 
     private int StartObs(string password)
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = InternetSpeedTestServiceTests.FreePort();
         WriteConfig(port, password);
         var file = Path.Combine(AppContext.BaseDirectory, "obs-standin", OperatingSystem.IsWindows() ? "obs64.exe" : "obs64");
         var start = new ProcessStartInfo(file, "6000") { RedirectStandardInput = true, RedirectStandardOutput = true };

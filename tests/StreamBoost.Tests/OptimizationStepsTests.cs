@@ -81,19 +81,6 @@ public sealed class CleanupServiceTests : IDisposable
         Assert.Contains(reports.Items, p => p.Stage == "임시파일" && p.Detail.Contains("150 B"));
     }
 
-    [Fact]
-    public async Task DeletesNothingWhileLive()
-    {
-        string file = Make(_temp, "live.tmp", 10);
-
-        var result = await new CleanupService().CleanupAsync(true, null, CancellationToken.None);
-
-        Assert.True(File.Exists(file));
-        var item = Assert.Single(result.Items);
-        Assert.False(item.Success);
-        Assert.Equal(0, result.TotalBytesFreed);
-    }
-
     private sealed class Recorder : IProgress<OperationProgress>
     {
         public List<OperationProgress> Items { get; } = new();

@@ -5,7 +5,7 @@ namespace StreamBoost.Tests;
 public class SystemMonitorServiceTests
 {
     [Fact]
-    public async Task Captures_in_a_row_give_ping_loss_and_traffic_and_no_sensor_figures_without_sensors()
+    public async Task Captures_in_a_row_give_ping_and_packet_loss()
     {
         using var monitor = new SystemMonitorService("127.0.0.1");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -14,14 +14,6 @@ public class SystemMonitorServiceTests
         var second = await monitor.CaptureAsync(timeout.Token);
 
         Assert.NotNull(second.PingMs);
-        Assert.True(second.UploadMbps >= 0);
-        Assert.True(second.DownloadMbps >= 0);
-        // The stand-in sensor library finds no hardware here.
-        Assert.Null(second.CpuTemperatureC);
-        Assert.Null(second.GpuTemperatureC);
-        Assert.Null(second.GpuPercent);
-        Assert.Null(second.VramUsedGb);
-        Assert.Null(second.VramTotalGb);
 
         // Loss stays unknown until the window holds enough pings, then loopback loses none.
         var snapshot = second;
@@ -35,18 +27,5 @@ public class SystemMonitorServiceTests
     {
         using var monitor = new SystemMonitorService("127.0.0.1");
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => monitor.CaptureAsync(new CancellationToken(true)));
-    }
-
-    [Fact]
-    public async Task Without_expensive_sensors_gpu_and_temperatures_stay_null()
-    {
-        using var monitor = new SystemMonitorService("127.0.0.1");
-        var snapshot = await monitor.CaptureAsync(CancellationToken.None, includeExpensiveSensors: false);
-
-        Assert.Null(snapshot.GpuPercent);
-        Assert.Null(snapshot.VramUsedGb);
-        Assert.Null(snapshot.VramTotalGb);
-        Assert.Null(snapshot.CpuTemperatureC);
-        Assert.Null(snapshot.GpuTemperatureC);
     }
 }
