@@ -4,17 +4,17 @@ namespace StreamBoost;
 /// Keeps the broadcast log as one JSON file under the user's local app data folder, creating the
 /// folder on construction so later reads and writes need not check it.
 /// </summary>
-public sealed class BroadcastHistoryService { private readonly string _path; private readonly JsonSerializerOptions _options=new(){WriteIndented=true}; public BroadcastHistoryService(){ var d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"StreamBoost"); Directory.CreateDirectory(d); _path=Path.Combine(d,"broadcast-history.json"); }
+public sealed class BroadcastHistoryService { private readonly string _path; private readonly JsonSerializerOptions _options=new(){WriteIndented=true}; private bool _unreadable; public BroadcastHistoryService(){ var d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"StreamBoost"); Directory.CreateDirectory(d); _path=Path.Combine(d,"broadcast-history.json"); }
  /// <summary>
  /// Returns at most the 30 newest entries, newest first; a missing, empty or unreadable file yields
- /// an empty list instead of throwing.
+ /// an empty list instead of throwing, and an unreadable one is remembered so Add leaves it as it is.
  /// </summary>
- public IReadOnlyList<BroadcastHistoryEntry> Load(){ try{ if(!File.Exists(_path)) return Array.Empty<BroadcastHistoryEntry>(); return (JsonSerializer.Deserialize<List<BroadcastHistoryEntry>>(File.ReadAllText(_path),_options)??new()).OrderByDescending(x=>x.EndedAt).Take(30).ToArray(); } catch(Exception ex){ LoggingService.Instance.Error("방송 기록 읽기 실패",ex); return Array.Empty<BroadcastHistoryEntry>(); } }
+ public IReadOnlyList<BroadcastHistoryEntry> Load(){ _unreadable=false; try{ if(!File.Exists(_path)) return Array.Empty<BroadcastHistoryEntry>(); return (JsonSerializer.Deserialize<List<BroadcastHistoryEntry>>(File.ReadAllText(_path),_options)??new()).OrderByDescending(x=>x.EndedAt).Take(30).ToArray(); } catch(Exception ex){ _unreadable=true; LoggingService.Instance.Error("방송 기록 읽기 실패",ex); return Array.Empty<BroadcastHistoryEntry>(); } }
  /// <summary>
  /// Re-sorts after inserting so an entry with an older EndedAt lands in its place, then trims to 30
- /// and writes that list back, dropping the oldest.
+ /// and writes that list back, dropping the oldest; a file that could not be read is not overwritten.
  /// </summary>
- public IReadOnlyList<BroadcastHistoryEntry> Add(BroadcastSessionReport report,BroadcastRecommendation recommendation){ var items=Load().ToList(); items.Insert(0,BroadcastHistoryEntry.From(report,recommendation)); items=items.OrderByDescending(x=>x.EndedAt).Take(30).ToList(); Save(items); return items; }
+ public IReadOnlyList<BroadcastHistoryEntry> Add(BroadcastSessionReport report,BroadcastRecommendation recommendation){ var items=Load().ToList(); items.Insert(0,BroadcastHistoryEntry.From(report,recommendation)); items=items.OrderByDescending(x=>x.EndedAt).Take(30).ToList(); if(!_unreadable) Save(items); return items; }
  /// <summary>
  /// Compares history[0] with history[1], so the list must already be newest first. Score changes
  /// within ±3 points count as similar; e.g. 78 then 82 gives +4, reported as improved. A missing

@@ -22,7 +22,7 @@ public sealed class DriverInspectionService
         const string script =
             "[Console]::OutputEncoding=[Text.UTF8Encoding]::new($false);" +
             "$pnp=@{}; Get-CimInstance Win32_PnPEntity -ErrorAction SilentlyContinue | ForEach-Object {$pnp[$_.PNPDeviceID]=@{Status=$_.Status;Problem=[int]$_.ConfigManagerErrorCode}};" +
-            "$d=@(Get-CimInstance Win32_PnPSignedDriver -ErrorAction SilentlyContinue | Where-Object {$_.DeviceName -and $_.DeviceClass -in @('DISPLAY','MEDIA','NET','SYSTEM')} | ForEach-Object {$p=$pnp[$_.DeviceID]; [pscustomobject]@{Name=$_.DeviceName;Manufacturer=$_.Manufacturer;Version=$_.DriverVersion;Date=$_.DriverDate;Class=$_.DeviceClass;Status=if($p){$p.Status}else{'OK'};Problem=if($p){$p.Problem}else{0}}} | Sort-Object Class,Name | Select-Object -First 40);" +
+            "$d=@(Get-CimInstance Win32_PnPSignedDriver -ErrorAction SilentlyContinue | Where-Object {$_.DeviceName -and $_.DeviceClass -in @('DISPLAY','MEDIA','NET','SYSTEM')} | ForEach-Object {$p=$pnp[$_.DeviceID]; [pscustomobject]@{Name=$_.DeviceName;Manufacturer=$_.Manufacturer;Version=$_.DriverVersion;Date=if($_.DriverDate){$_.DriverDate.ToString('yyyy-MM-dd')}else{''};Class=$_.DeviceClass;Status=if($p){$p.Status}else{'OK'};Problem=if($p){$p.Problem}else{0}}} | Sort-Object Class,Name | Select-Object -First 40);" +
             "$u=@(); try {$s=New-Object -ComObject Microsoft.Update.Session; $u=@($s.CreateUpdateSearcher().Search('IsInstalled=0 and Type=''Driver''').Updates | ForEach-Object {[pscustomobject]@{Title=$_.Title;Model=$_.DriverModel;Manufacturer=$_.DriverManufacturer}})} catch {};" +
             "[pscustomobject]@{Drivers=$d;Updates=$u} | ConvertTo-Json -Compress -Depth 5";
 

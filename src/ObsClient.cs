@@ -98,7 +98,7 @@ public sealed class ObsClient
             // An explicit rescale setting wins over the Video section's output size.
             var resolution = !string.IsNullOrWhiteSpace(outputScale) ? outputScale : FormatResolution(width, height);
             var profileName = new DirectoryInfo(Path.GetDirectoryName(ini)!).Name;
-            var measuredValue = string.IsNullOrWhiteSpace(bitrate) ? "OBS 설정에서 찾지 못함" : $"{bitrate} Kbps";
+            var measuredValue = string.IsNullOrWhiteSpace(bitrate) || bitrate == "OBS 설정에서 찾지 못함" ? "OBS 설정에서 찾지 못함" : $"{bitrate} Kbps";
             var configuration = new ObsConfiguration(
                 true,
                 ProfileName: profileName,
@@ -158,7 +158,7 @@ public sealed class ObsClient
             foreach (var ini in candidates)
             {
                 token.ThrowIfCancellationRequested();
-                string? simple = null, advanced = null;
+                string? simple = null, advanced = null, mode = null;
                 var current = "";
                 foreach (var raw in File.ReadLines(ini))
                 {
@@ -173,12 +173,13 @@ public sealed class ObsClient
                     // Blank values are skipped so an empty path cannot hide a path from another
                     // profile.
                     if (string.IsNullOrWhiteSpace(value)) continue;
+                    if (current.Equals("Output", StringComparison.OrdinalIgnoreCase) && key.Equals("Mode", StringComparison.OrdinalIgnoreCase)) mode = value;
                     if (current.Equals("SimpleOutput", StringComparison.OrdinalIgnoreCase) && key.Equals("FilePath", StringComparison.OrdinalIgnoreCase)) simple = value;
                     if (current.Equals("AdvOut", StringComparison.OrdinalIgnoreCase) && key.Equals("RecFilePath", StringComparison.OrdinalIgnoreCase)) advanced = value;
                 }
-                // The advanced-mode recording path wins over the simple-mode one, regardless of
-                // the profile's current output mode.
-                var selected = !string.IsNullOrWhiteSpace(advanced) ? advanced : simple;
+                // The recording path of the profile's output mode is taken, Simple when no mode
+                // is set, as OBS itself does.
+                var selected = (mode ?? "Simple").Equals("Advanced", StringComparison.OrdinalIgnoreCase) ? advanced : simple;
                 // Environment variables in the stored path are expanded before it is returned.
                 if (!string.IsNullOrWhiteSpace(selected)) return Task.FromResult<string?>(Environment.ExpandEnvironmentVariables(selected));
             }

@@ -58,6 +58,19 @@ public sealed class ObsClientTests : IDisposable
             await Configuration(c => (c.ProfileName, c.OutputMode, c.Bitrate, c.Resolution, c.Encoder, c.Preset)));
     }
 
+    [Fact]
+    public async Task RecordingFolderFollowsTheOutputMode()
+    {
+        var profile = Directory.CreateDirectory(Path.Combine(ObsRoot, "basic", "profiles", "Live")).FullName;
+        File.WriteAllText(Path.Combine(ObsRoot, "global.ini"), "[Basic]\nProfileDir=Live\n");
+        foreach (var (mode, folder) in new[] { ("Simple", "/videos/simple"), ("Advanced", "/videos/advanced") })
+        {
+            File.WriteAllText(Path.Combine(profile, "basic.ini"), $"[Output]\nMode={mode}\n[SimpleOutput]\nFilePath=/videos/simple\n[AdvOut]\nRecFilePath=/videos/advanced\n");
+            Assert.Equal(folder, await _client.GetRecordingDirectoryAsync(CancellationToken.None));
+        }
+        Directory.Delete(Path.Combine(ObsRoot, "basic"), recursive: true);
+    }
+
     public void Dispose()
     {
         if (_obs == null) return;
