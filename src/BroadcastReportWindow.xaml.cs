@@ -51,7 +51,7 @@ namespace StreamBoost
                 // the window stays open.
                 LoggingService.Instance.Error("방송 리포트 저장 오류", exception);
                 MessageBox.Show("방송 리포트를 저장하지 못했습니다.", "StreamBoost",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }

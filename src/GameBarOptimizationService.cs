@@ -30,7 +30,7 @@ public sealed class GameBarOptimizationService
                 // Checked per process so cancellation stops between kills; kills already done stay
                 // done.
                 token.ThrowIfCancellationRequested();
-                if (process.HasExited || !GameBarProcesses.Contains(process.ProcessName)) continue;
+                if (!GameBarProcesses.Contains(process.ProcessName) || process.HasExited) continue;
                 // Only the matched process is killed, not its children. Access or exit races are
                 // logged and skipped, not fatal.
                 process.Kill(entireProcessTree: false);

@@ -76,9 +76,11 @@ public static class HiddenProcessRunner
             Task waitTask = process.WaitForExitAsync();
             Task timeoutTask = Task.Delay(timeout);
             // A token that can never be cancelled still gets a task that never finishes, so
-            // WhenAny always races exactly three tasks.
+            // WhenAny always races exactly three tasks. The delay listens through a linked source
+            // that is disposed when the run ends, so no registration stays on the caller's token.
+            using var cancelSource = CancellationTokenSource.CreateLinkedTokenSource(token);
             Task cancelTask = token.CanBeCanceled
-                ? Task.Delay(Timeout.InfiniteTimeSpan, token)
+                ? Task.Delay(Timeout.InfiniteTimeSpan, cancelSource.Token)
                 : Task.Delay(Timeout.InfiniteTimeSpan);
 
             // Only one of the three outcomes is acted on; the timeout and cancellation delays are

@@ -1825,7 +1825,7 @@ namespace StreamBoost
                 // normally during cancellation does not start the final re-scan.
                 token.ThrowIfCancellationRequested();
                 ReportOperationProgress(new OperationProgress(96, "최종 재검사", "복구 후 Windows 상태를 다시 확인하고 있어요."));
-                var after = await _health.QuickScanAsync(false, token);
+                var after = await _health.QuickScanAsync(_obsStatus.Streaming, token);
                 _windowsIssues = after.Issues.Count;
                 OnPropertyChanged(nameof(WindowsStatusText));
                 UpdateHealthTheme(true);

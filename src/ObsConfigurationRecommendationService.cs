@@ -137,7 +137,7 @@ public sealed class ObsConfigurationRecommendationService
         {
             return ("NVIDIA NVENC H.264 (새 NVENC)",
                 severePressure ? "P4 · 성능" : "P5 · 품질",
-                pressure ? "2패스 · 1/4 해상도" : "2패스 · 1/4 해상도");
+                pressure ? "한 번" : "2패스 · 1/4 해상도");
         }
 
         if (hasAmd)

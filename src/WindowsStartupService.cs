@@ -240,7 +240,7 @@ public sealed class WindowsStartupService
             foreach (var name in key.GetValueNames())
             {
                 // Non-string and blank values are skipped before any kind check.
-                if (key.GetValue(name) is not string raw || string.IsNullOrWhiteSpace(raw)) continue;
+                if (key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is not string raw || string.IsNullOrWhiteSpace(raw)) continue;
                 if (!IsApplicationExecutableCommand(raw)) continue;
                 var valueKind = key.GetValueKind(name);
                 // Only String and ExpandString values can be toggled, because re-enabling writes
