@@ -178,7 +178,7 @@ public sealed class ObsClient
                     if (current.Equals("AdvOut", StringComparison.OrdinalIgnoreCase) && key.Equals("RecFilePath", StringComparison.OrdinalIgnoreCase)) advanced = value;
                 }
                 // The recording path of the profile's output mode is taken, Simple when no mode
-                // is set, as OBS itself does.
+                // is set, as GetConfigurationAsync reads it.
                 var selected = (mode ?? "Simple").Equals("Advanced", StringComparison.OrdinalIgnoreCase) ? advanced : simple;
                 // Environment variables in the stored path are expanded before it is returned.
                 if (!string.IsNullOrWhiteSpace(selected)) return Task.FromResult<string?>(Environment.ExpandEnvironmentVariables(selected));
