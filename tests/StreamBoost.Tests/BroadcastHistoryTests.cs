@@ -9,8 +9,8 @@ public sealed class BroadcastHistoryTests
     public void AddKeepsEarlierBroadcastsAndNeverOverwritesAnUnreadableFile()
     {
         var file = Path.Combine(TestEnvironment.DataFolder, "broadcast-history.json");
-        File.Delete(file);
         var history = new BroadcastHistoryService();
+        File.Delete(file);
         Add(history, hoursAgo: 2);
         Assert.Equal(2, Add(history, hoursAgo: 1).Count);
         Assert.Equal(2, history.Load().Count);
