@@ -1,7 +1,3 @@
-using System.Linq;
-using System.Windows.Forms;
-using System.Net.Sockets;
-
 namespace StreamBoost;
 
 public sealed record PreflightCheckItem(string Title, string StatusText, string Detail, string Level)

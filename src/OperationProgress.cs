@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using System.Security.Principal;
-using System.Windows;
-
 namespace StreamBoost;
 
 public sealed record OperationProgress(int Percent, string Stage, string Detail)
