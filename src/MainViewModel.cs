@@ -799,14 +799,14 @@ namespace StreamBoost
         {
             if (State != AppRunState.Idle || _lastBroadcastRecommendation is not { } recommendation) return;
             _settings.Mode = recommendation.RecommendedMode;
-            var builtInProfile = BroadcastProfiles.FirstOrDefault(x => x.Name.Equals(recommendation.RecommendedProfileName, StringComparison.CurrentCultureIgnoreCase));
-            if (builtInProfile is not null)
+            var matchingProfile = BroadcastProfiles.FirstOrDefault(x => x.Name.Equals(recommendation.RecommendedProfileName, StringComparison.CurrentCultureIgnoreCase));
+            if (matchingProfile is not null)
             {
-                SelectedBroadcastProfile = builtInProfile;
-                _settings.SelectedBroadcastProfileId = builtInProfile.Id;
-                if (builtInProfile.ProtectedProcesses.Count > 0)
+                SelectedBroadcastProfile = matchingProfile;
+                _settings.SelectedBroadcastProfileId = matchingProfile.Id;
+                if (matchingProfile.ProtectedProcesses.Count > 0)
                 {
-                    await AddUserProtectedProgramsAsync(builtInProfile.ProtectedProcesses);
+                    await AddUserProtectedProgramsAsync(matchingProfile.ProtectedProcesses);
                 }
             }
             _settingsService.Save(_settings);
@@ -1359,8 +1359,8 @@ namespace StreamBoost
                     // These flags are true only on the passes that actually polled OBS and the
                     // protected processes. The anomaly monitor can then tell a fresh reading apart
                     // from a stale one carried over from an earlier pass.
-                    var obsConnectedForEvaluation = false;
-                    var protectedStateForEvaluation = false;
+                    var obsFresh = false;
+                    var protectedFresh = false;
                     var audioProcessLost = false;
                     if (tick % 3 == 0)
                     {
@@ -1391,8 +1391,8 @@ namespace StreamBoost
                                 _obsStreamingStopStreak = 0;
                             }
                         }
-                        obsConnectedForEvaluation = true;
-                        protectedStateForEvaluation = true;
+                        obsFresh = true;
+                        protectedFresh = true;
                         if (_activeAudioProcessBaseline.Count > 0)
                         {
                             var activeAudioNames = nextProtected
@@ -1408,7 +1408,7 @@ namespace StreamBoost
                         }
                     }
                     _sessionTracker.Sample(_snapshot, _obsStatus);
-                    var anomaly = _anomalyMonitor.Evaluate(_snapshot, _obsStatus, _obsSeenDuringActive, obsConnectedForEvaluation, audioProcessLost, protectedStateForEvaluation);
+                    var anomaly = _anomalyMonitor.Evaluate(_snapshot, _obsStatus, _obsSeenDuringActive, obsFresh, audioProcessLost, protectedFresh);
                     ApplyBroadcastAlert(anomaly);
                     var bottleneck = _bottleneck.Analyze(_snapshot, _obsStatus);
                     BottleneckTitle = bottleneck.Title;
@@ -2377,10 +2377,10 @@ namespace StreamBoost
         /// <summary>
         /// Keeps only the 8 newest messages, newest first. Blank messages are dropped.
         /// </summary>
-        private void Add(string x)
+        private void Add(string message)
         {
-            if (string.IsNullOrWhiteSpace(x)) return;
-            RecentMessages.Insert(0, $"{DateTime.Now:HH:mm:ss}  {x}");
+            if (string.IsNullOrWhiteSpace(message)) return;
+            RecentMessages.Insert(0, $"{DateTime.Now:HH:mm:ss}  {message}");
             while (RecentMessages.Count > 8) RecentMessages.RemoveAt(RecentMessages.Count - 1);
         }
 

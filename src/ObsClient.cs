@@ -338,7 +338,7 @@ public sealed class ObsClient
     private static JsonElement? Data(JsonDocument? doc)
     {
         if (doc == null || !doc.RootElement.TryGetProperty("d", out var d)) return null;
-        if (!d.TryGetProperty("requestStatus", out var result) || !result.TryGetProperty("result", out var ok) || !ok.GetBoolean()) return null;
+        if (!d.TryGetProperty("requestStatus", out var requestStatus) || !requestStatus.TryGetProperty("result", out var ok) || !ok.GetBoolean()) return null;
         return d.TryGetProperty("responseData", out var data) ? data : null;
     }
 

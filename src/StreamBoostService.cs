@@ -141,10 +141,10 @@ namespace StreamBoost
 
         private readonly DetectionCatalog _catalog;
         private readonly SettingsService _settings;
-        private readonly string _session;
+        private readonly string _sessionPath;
         private readonly SafetyManager _safety = new SafetyManager();
         private readonly object _priorityLock = new object();
-        private readonly Dictionary<int, (DateTime StartTime, ProcessPriorityClass Priority)> _original =
+        private readonly Dictionary<int, (DateTime StartTime, ProcessPriorityClass Priority)> _originalPriorities =
             new Dictionary<int, (DateTime StartTime, ProcessPriorityClass Priority)>();
 
         public OptimizationService(DetectionCatalog catalog, SettingsService settings)
@@ -155,7 +155,7 @@ namespace StreamBoost
             // for it first.
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StreamBoost");
             Directory.CreateDirectory(folder);
-            _session = Path.Combine(folder, "session_state.json");
+            _sessionPath = Path.Combine(folder, "session_state.json");
         }
 
         public async Task ApplyAsync(
@@ -228,9 +228,9 @@ namespace StreamBoost
                             // Only the first priority seen for a PID is recorded. A later pass
                             // would read the already lowered or raised value, and restoring that
                             // would leave the change in place.
-                            if (!_original.ContainsKey(process.Id))
+                            if (!_originalPriorities.ContainsKey(process.Id))
                             {
-                                _original[process.Id] = (process.StartTime, previous);
+                                _originalPriorities[process.Id] = (process.StartTime, previous);
                             }
                         }
 
@@ -313,7 +313,7 @@ namespace StreamBoost
                             {
                                 // The entry is removed only after the priority was set back. A
                                 // failed restore keeps it for RestoreAsync.
-                                _original.Remove(entry.Key);
+                                _originalPriorities.Remove(entry.Key);
                             }
 
                             LoggingService.Instance.Info("사용자 보호 프로그램 우선순위 즉시 복원: " + process.ProcessName);
@@ -355,14 +355,14 @@ namespace StreamBoost
                 // later apply records fresh originals.
                 lock (_priorityLock)
                 {
-                    _original.Clear();
+                    _originalPriorities.Clear();
                 }
 
                 try
                 {
-                    if (File.Exists(_session))
+                    if (File.Exists(_sessionPath))
                     {
-                        File.Delete(_session);
+                        File.Delete(_sessionPath);
                     }
                 }
                 catch
@@ -373,14 +373,14 @@ namespace StreamBoost
 
         public async Task RecoverPreviousSessionAsync()
         {
-            if (!File.Exists(_session))
+            if (!File.Exists(_sessionPath))
             {
                 return;
             }
 
             try
             {
-                string json = await File.ReadAllTextAsync(_session);
+                string json = await File.ReadAllTextAsync(_sessionPath);
                 // A JSON literal null deserializes to null, so it falls back to an empty list and
                 // the file is still deleted.
                 var entries = JsonSerializer.Deserialize<List<PrioritySessionEntry>>(json) ?? new List<PrioritySessionEntry>();
@@ -410,7 +410,7 @@ namespace StreamBoost
                 // Deleted only after a successful read and parse. Failures on single processes are
                 // swallowed inside the loop, so gone or inaccessible processes do not keep the
                 // file alive.
-                File.Delete(_session);
+                File.Delete(_sessionPath);
             }
             catch (Exception ex)
             {
@@ -419,14 +419,14 @@ namespace StreamBoost
         }
 
         /// <summary>
-        /// Returns a copy made under the lock so callers can loop over it and modify _original
+        /// Returns a copy made under the lock so callers can loop over it and modify _originalPriorities
         /// while doing so.
         /// </summary>
         private KeyValuePair<int, (DateTime StartTime, ProcessPriorityClass Priority)>[] SnapshotOriginals()
         {
             lock (_priorityLock)
             {
-                return _original.ToArray();
+                return _originalPriorities.ToArray();
             }
         }
 
@@ -468,9 +468,9 @@ namespace StreamBoost
                         // The first-seen priority is kept even if this process was already changed
                         // on an earlier pass, so a restore returns it to where it was before any
                         // change.
-                        if (!_original.ContainsKey(process.Id))
+                        if (!_originalPriorities.ContainsKey(process.Id))
                         {
-                            _original[process.Id] = (process.StartTime, previous);
+                            _originalPriorities[process.Id] = (process.StartTime, previous);
                         }
                     }
 
@@ -512,7 +512,7 @@ namespace StreamBoost
                 // The file holds every recorded original. If the app ends without RestoreAsync,
                 // RecoverPreviousSessionAsync uses it on the next start. Failures are logged and
                 // do not abort the apply.
-                File.WriteAllText(_session, JsonSerializer.Serialize(entries), new UTF8Encoding(false));
+                File.WriteAllText(_sessionPath, JsonSerializer.Serialize(entries), new UTF8Encoding(false));
             }
             catch (Exception ex)
             {
