@@ -245,7 +245,7 @@ public sealed class ProgramWatchdogService : IDisposable
             situation.Add($"프로그램이 남긴 종료 번호: {exitCode.Value} (0이면 정상 종료)");
         }
 
-        var incident = new StartupIncident
+        return new StartupIncident
         {
             Kind = kind,
             Subject = watched.DisplayName,
@@ -258,8 +258,6 @@ public sealed class ProgramWatchdogService : IDisposable
             TechnicalDetail = BuildTechnicalDetail(watched, exitCode, froze, broadcastActive),
             LogDirectory = LoggingService.Instance.LogDirectory
         };
-
-        return incident;
     }
 
     private static StartupIncident BuildHangIncident(
