@@ -1746,8 +1746,7 @@ namespace StreamBoost
                 await Refresh(token);
                 _obsStatus = await _obs.GetStatusAsync(token);
                 NotifyObs();
-                var protectedAfterCleanup = _protection.Snapshot();
-                ReplaceProtected(protectedAfterCleanup);
+                ReplaceProtected(_protection.Snapshot());
                 // The health scan here always passes live false, because this path
                 // already returned early when streaming.
                 var health = await _health.QuickScanAsync(false, token);
@@ -1783,7 +1782,7 @@ namespace StreamBoost
         /// <summary>
         /// Windows repair. Scan progress is mapped to 0–35%, and repair progress to 35–96% and
         /// capped at 96. The final re-scan reports 96% and then 100%. For example, a repair that is
-        /// half done shows 35 + round(50 × 0.61) = 66%.
+        /// half done shows 35 + round(50 × 0.61) = 65%, as 30.5 rounds to the even 30.
         /// </summary>
         private async Task RepairAsync()
         {
@@ -2349,7 +2348,7 @@ namespace StreamBoost
         }
 
         /// <summary>
-        /// Only the first 40 processes that are not in the Others level are shown.
+        /// Only the first 40 processes that are not in the Optimizable level are shown.
         /// </summary>
         private void ReplaceProtected(IReadOnlyList<ProtectedProcessInfo> items)
         {
@@ -2554,8 +2553,7 @@ namespace StreamBoost
             }
 
             RefreshUserProtectedPrograms();
-            var protectedAfterAdd = _protection.Snapshot();
-            ReplaceProtected(protectedAfterAdd);
+            ReplaceProtected(_protection.Snapshot());
             StatusMessage = added.Count == 0
                 ? "선택한 프로그램은 이미 방송 보호 목록에 있습니다."
                 : $"{added.Count}개 프로그램을 방송 보호 목록에 추가했습니다. 현재 실행 중인 프로그램도 즉시 보호되며 재시작하지 않습니다.";
