@@ -1,5 +1,3 @@
-using StreamBoost;
-
 namespace StreamBoost;
 
 public sealed class BroadcastPreparationService
@@ -117,8 +115,7 @@ public sealed class BroadcastPreparationService
         // are running.
         if (wanted.Length == 0)
         {
-            var count = runningProtected.Count;
-            return Item("보호 프로그램", "정상", $"사용자 지정 목록은 비어 있습니다. 현재 자동 보호 대상 {count}개를 보호합니다.", "good");
+            return Item("보호 프로그램", "정상", $"사용자 지정 목록은 비어 있습니다. 현재 자동 보호 대상 {runningProtected.Count}개를 보호합니다.", "good");
         }
 
         var running = runningProtected

@@ -26,7 +26,7 @@ public static class HiddenProcessRunner
         CancellationToken token = default,
         bool allowDuringLive = true)
     {
-        var p = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = fileName,
             Arguments = arguments,
@@ -39,7 +39,7 @@ public static class HiddenProcessRunner
             StandardErrorEncoding = Encoding.UTF8
         };
 
-        var process = new Process { StartInfo = p, EnableRaisingEvents = true };
+        var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         var stdout = new StringBuilder();
         var stderr = new StringBuilder();
         // The output and error callbacks run on thread-pool threads, possibly at the same time as

@@ -4,13 +4,9 @@ using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Net.NetworkInformation;
-using Microsoft.Win32;
 
 namespace StreamBoost;
 public sealed class WindowsHealthService
@@ -127,7 +123,7 @@ public sealed class WindowsHealthService
         bool repairable = healthText.Contains("repairable", StringComparison.OrdinalIgnoreCase) || healthText.Contains("복구 가능", StringComparison.OrdinalIgnoreCase);
         // An exit code of -3 is treated as the 8-minute limit being hit. In that case the
         // repairable text is ignored and RestoreHealth is not started.
-        if (health.ExitCode == -3)
+        if (health.ExitCode == HiddenProcessRunner.ExitCodeTimedOut)
         {
             messages.Add("Windows 이미지 빠른 검사가 제한 시간을 초과해 이 항목은 건너뛰었습니다. 프로그램은 멈추지 않고 계속 진행합니다.");
         }
@@ -161,11 +157,11 @@ public sealed class WindowsHealthService
                 var recheck = await HiddenProcessRunner.RunAsync("dism.exe", "/Online /Cleanup-Image /CheckHealth", TimeSpan.FromSeconds(90), token, allowDuringLive: true);
                 messages.Add(recheck.ExitCode == 0 ? "Windows 이미지 재검사를 완료했습니다." : "Windows 이미지 재검사를 완료하지 못했습니다.");
             }
-            else if (restore.ExitCode == -2)
+            else if (restore.ExitCode == HiddenProcessRunner.ExitCodeCancelled)
             {
                 messages.Add("중단 요청을 받아 StreamBoost는 다음 단계로 넘어갑니다. 시작된 Windows 유지관리 작업은 백그라운드에서 마무리될 수 있습니다.");
             }
-            else if (restore.ExitCode == -3)
+            else if (restore.ExitCode == HiddenProcessRunner.ExitCodeTimedOut)
             {
                 messages.Add("Windows 이미지 복구가 30분 제한을 초과했습니다. StreamBoost 화면은 멈추지 않으며, Windows 유지관리 작업은 백그라운드에서 마무리될 수 있습니다.");
             }
@@ -192,7 +188,7 @@ public sealed class WindowsHealthService
             // SFC runs on every repair pass that gets past the live and admin gates, whatever
             // issue codes were passed in. Only an already running "sfc" process skips it.
             var sfc = await HiddenProcessRunner.RunAsync("sfc.exe", "/scannow", TimeSpan.FromMinutes(25), token, allowDuringLive: false);
-            messages.Add(sfc.ExitCode == 0 ? "Windows 시스템 파일 검사와 복구를 완료했습니다." : sfc.ExitCode == -3 ? "Windows 시스템 파일 검사가 제한 시간을 넘겨 백그라운드에서 마무리될 수 있습니다." : "Windows 시스템 파일 검사를 완료하지 못했습니다.");
+            messages.Add(sfc.ExitCode == 0 ? "Windows 시스템 파일 검사와 복구를 완료했습니다." : sfc.ExitCode == HiddenProcessRunner.ExitCodeTimedOut ? "Windows 시스템 파일 검사가 제한 시간을 넘겨 백그라운드에서 마무리될 수 있습니다." : "Windows 시스템 파일 검사를 완료하지 못했습니다.");
         }
 
         token.ThrowIfCancellationRequested();
