@@ -11,7 +11,7 @@ public static class AppVersionInfo
     private static readonly string _version = Resolve();
 
     public static string Version => _version;
-    public static string Display => "v" + _version + " Beta";
+    public static string Display => "v" + _version + " " + Channel;
 
     private static string Resolve()
     {

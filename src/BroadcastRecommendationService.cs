@@ -44,7 +44,7 @@ namespace StreamBoost
             score = Math.Clamp(score, 0, 100);
 
             // Thresholds: 85 and above is good, 65–84 is fair, and below that is caution. The
-            // summary switch below matches on these same literal strings, so both places must be
+            // title switch below matches on these same literal strings, so both places must be
             // edited together.
             var level = score >= 85 ? "좋음" : score >= 65 ? "보통" : "주의";
             var mode = RecommendMode(report);
@@ -53,21 +53,21 @@ namespace StreamBoost
             var obsAdvice = BuildObsAdvice(report);
             var systemAdvice = BuildSystemAdvice(report);
             var networkAdvice = BuildNetworkAdvice(report);
-            var summary = level switch
+            var title = level switch
             {
                 "좋음" => "현재 설정을 유지해도 좋습니다",
                 "보통" => "몇 가지 설정을 조정하면 더 안정적입니다",
                 _ => "다음 방송 전 설정 조정을 권장합니다"
             };
 
-            var recommendationText = $"방송 기록을 기준으로 안정도는 {level}입니다. " +
+            var summary = $"방송 기록을 기준으로 안정도는 {level}입니다. " +
                 $"다음 방송에는 {profile} / {ModeText(mode)} 구성을 권장합니다.";
 
             return new BroadcastRecommendation(
                 score,
                 level,
+                title,
                 summary,
-                recommendationText,
                 profile,
                 mode,
                 obsAdvice,

@@ -71,8 +71,8 @@ public sealed class BroadcastStartAdvisorService
         // Low-end conditions force Maximum mode and the low-spec profile, whatever the other
         // checks say.
         var lowEnd = score < 60 || snapshot.MemoryPercent >= 93 || vramPercent >= 96 || upload is > 0 and < 4;
-        var loadHeavy = score >= 82 && snapshot.CpuPercent < 85 && snapshot.GpuPercent is not >= 90;
-        var recommendedMode = lowEnd ? OptimizationMode.Maximum : loadHeavy ? OptimizationMode.Minimum : OptimizationMode.Balanced;
+        var lightLoad = score >= 82 && snapshot.CpuPercent < 85 && snapshot.GpuPercent is not >= 90;
+        var recommendedMode = lowEnd ? OptimizationMode.Maximum : lightLoad ? OptimizationMode.Minimum : OptimizationMode.Balanced;
         var recommendedProfile = lowEnd
             ? "저사양 안정형"
             : snapshot.GpuPercent is >= 90 || vramPercent >= 90
@@ -80,22 +80,20 @@ public sealed class BroadcastStartAdvisorService
                 : latestHistory?.StabilityScore is >= 85 ? latestHistory.ProfileName : "자동 안정형";
 
         var level = score >= 85 ? "좋음" : score >= 65 ? "확인" : "주의";
-        var detail = score >= 85
+        var title = score >= 85
             ? "현재 상태로 방송 준비를 시작해도 좋습니다"
             : score >= 65
                 ? "방송 전 몇 가지 상태를 확인하는 것이 좋습니다"
                 : "방송 시작 전 안정화 작업을 먼저 권장합니다";
 
-        var summary = reasons.Count == 0
+        var detail = reasons.Count == 0
             ? "현재 CPU/GPU/메모리와 네트워크 상태에서 큰 위험 신호가 감지되지 않았습니다."
             : "확인 항목: " + string.Join(", ", reasons.Take(4)) + ".";
 
-        // The positional order here places the level label in Level, the detail sentence in Title
-        // and the reasons summary in Detail.
         return new BroadcastStartAdvice(
             level,
+            title,
             detail,
-            summary,
             recommendedProfile,
             recommendedMode,
             upload > 0 ? $"업로드 {upload:F1}Mbps" : "네트워크 자동 확인");

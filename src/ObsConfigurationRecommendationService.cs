@@ -56,12 +56,12 @@ public sealed class ObsConfigurationRecommendationService
                               (snapshot.GpuPercent ?? 0) >= 97 || obs.RenderingLagPercent >= 5;
         // Only software-encoding machines count as low spec; memory of 0 means unknown and is
         // ignored, leaving the core count to decide.
-        bool oldLowCore = !hasHwEncoder && ((snapshot.TotalMemoryGb > 0 && snapshot.TotalMemoryGb <= 8) || Environment.ProcessorCount < 8);
+        bool softwareEncoderLowSpec = !hasHwEncoder && ((snapshot.TotalMemoryGb > 0 && snapshot.TotalMemoryGb <= 8) || Environment.ProcessorCount < 8);
         // Many registered programs only add pressure when VRAM is known (above 0), at most 4 GB,
         // and the GPU is at least 80% busy.
         bool resourcePressure = pressure || (busyPrograms && vram > 0 && vram <= 4 && (snapshot.GpuPercent ?? 0) >= 80);
 
-        (string resolution, string fps, string bitrate) = ChooseOutput(speed, oldLowCore, resourcePressure, severePressure);
+        (string resolution, string fps, string bitrate) = ChooseOutput(speed, softwareEncoderLowSpec, resourcePressure, severePressure);
         (string encoder, string preset, string multipass) = ChooseEncoder(nvidia, amd, intel, resourcePressure, severePressure);
 
         string programText = broadcastPrograms.Count == 0
@@ -72,7 +72,7 @@ public sealed class ObsConfigurationRecommendationService
         string uploadText = speed.Success ? $"업로드 {speed.UploadMbps:F1} Mbps 기준" : "인터넷 속도 미측정 기준";
         string reason = severePressure
             ? "실제 인코딩 또는 렌더링 지연이 확인되어, 끊김 방지를 위해 일시적으로 낮췄습니다."
-            : resourcePressure || oldLowCore
+            : resourcePressure || softwareEncoderLowSpec
                 ? "부하를 확인해 품질은 유지하면서 인코더 부담만 조절했습니다."
                 : "품질을 우선하되 방송 중 안정적으로 유지할 수 있는 값으로 계산했습니다.";
 
