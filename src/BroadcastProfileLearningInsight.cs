@@ -1,5 +1,3 @@
-using StreamBoost;
-
 namespace StreamBoost;
 
 public sealed record BroadcastProfileLearningInsight(

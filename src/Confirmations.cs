@@ -1,6 +1,3 @@
-using System.Text.Json;
-using SystemDiagnostics = System.Diagnostics;
-
 namespace StreamBoost;
 
 public sealed class SafetyManager

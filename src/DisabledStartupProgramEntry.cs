@@ -1,9 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using Microsoft.Win32;
-using WpfSurface = System.Windows.Media.Brushes;
-
 namespace StreamBoost;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Net.NetworkInformation;
-
 namespace StreamBoost;
 
 public sealed record InternetSpeedTestResult(

@@ -1,10 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
-using Microsoft.Win32;
-using System.Net.Http;
-
-
 namespace StreamBoost;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace StreamBoost;
 
 public sealed class ProgressStep : ObservableObject

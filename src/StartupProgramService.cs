@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Windows;
-using Microsoft.Win32;
-
 namespace StreamBoost;
 
 /// <summary>

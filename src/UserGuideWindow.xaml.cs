@@ -1,6 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Markup;
 
 namespace StreamBoost {
     // ====================================================================
